@@ -80,7 +80,7 @@ namespace RenroLix {
             客户端.AfterRequest += (s, e) =>
             {
                 HttpResponseMessage res = e.Response;
-                if (res.Headers.GetValues("Set-Cookie").Any(b => b.IndexOf("Path=") == -1)) {
+                if (res.Headers.GetValues("Set-Cookie")?.Any(b => b.IndexOf("Path=") == -1) == true) {
                     var cc = res.Cookies;
                     cc.Cast<Cookie>().ForEach(a => a.Path = "/");
                     客户端.CookieContainer.Add(cc);

@@ -118,11 +118,11 @@ namespace RenroLix {
                 var 百分比 = (float)进度.已经下载 / (float)进度.总共大小 * 100f;
                 if (百分比 < 100.0f) {
                     if (String.IsNullOrEmpty(剩余时间)) { 剩余时间 = "--:--"; }
-                    this.标签_下载进度.Text = 百分比.ToString("f2") + "% (" + 已下载 + "/" + 总共大小 + ")，估计剩余时间：" + 剩余时间;
+                    this.Invoke(new Action(() => { this.标签_下载进度.Text = 百分比.ToString("f2") + "% (" + 已下载 + "/" + 总共大小 + ")，估计剩余时间：" + 剩余时间; }));
                     return;
                 }
                 string Time = 进度.已用时间.ToString("mm\\:ss");
-                this.标签_下载进度.Text = "100.00% (" + 总共大小 + ") 下载耗时：" + Time + " 解压中...请稍候...";
+                this.Invoke(new Action(() => { this.标签_下载进度.Text = "100.00% (" + 总共大小 + ") 下载耗时：" + Time + " 解压中...请稍候..."; }));
             }
         }
 

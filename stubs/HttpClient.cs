@@ -2,7 +2,6 @@
 // project's callers, with only the members they call; the HTTP work is done for real by
 // System.Net.HttpWebRequest.
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -119,23 +118,15 @@ namespace FSLib.Network.Http {
 
     public class HttpResponseMessage {
         internal HttpResponseMessage(HttpWebResponse response) {
-            Headers = new HttpResponseHeaders(response.Headers);
+            Headers = response.Headers;
             Cookies = response.Cookies;
             var location = response.Headers[HttpResponseHeader.Location];
             Redirection = new HttpRedirection(location == null ? null : new Uri(response.ResponseUri, location));
         }
 
-        public HttpResponseHeaders Headers { get; }
+        public WebHeaderCollection Headers { get; }
         public CookieCollection Cookies { get; }
         public HttpRedirection Redirection { get; }
-    }
-
-    public class HttpResponseHeaders {
-        readonly WebHeaderCollection headers;
-        internal HttpResponseHeaders(WebHeaderCollection headers) { this.headers = headers; }
-
-        /// <summary>the values of the header, empty when it is absent</summary>
-        public IEnumerable<string> GetValues(string name) => headers.GetValues(name) ?? new string[0];
     }
 
     public class HttpRedirection {

@@ -63,8 +63,10 @@ namespace RenroLix.Tests {
         /// 返回窗口，以及它是否自行关闭
         /// </summary>
         static Tuple<窗口_自动升级, bool> 运行窗口(string 工作目录, string[] 参数, Func<窗口_自动升级, bool> 条件,
-                                                  Action<窗口_自动升级> 打开时 = null) {
+                                                  Action<窗口_自动升级> 打开时 = null, bool 检查跨线程 = false) {
             Environment.CurrentDirectory = 工作目录;
+            // 检查跨线程：像在调试器下那样，在别的线程上改控件即抛异常（Mono 的 MessageBox 也会因此抛异常，所以只在需要时打开）
+            Control.CheckForIllegalCrossThreadCalls = 检查跨线程;
             Exception 异常 = null;
             var 线程 = new Thread(() => {
                 try { typeof(窗口_自动升级).Assembly.EntryPoint.Invoke(null, new object[] { 参数 }); }
@@ -122,7 +124,7 @@ namespace RenroLix.Tests {
                 var 参数 = new[] { Path.Combine(主目录, "主程序"), 校验值, 服务器.地址 + "app.zip", "ALL" };
                 var 进度 = new ConcurrentQueue<string>();
                 var 窗口 = 运行窗口(工作目录, 参数, w => 控件(w, "标签_下载进度").Text.StartsWith("下载过程发生错误"),
-                    w => 控件(w, "标签_下载进度").TextChanged += (s, e) => 进度.Enqueue(((Control)s).Text)).Item1;
+                    w => 控件(w, "标签_下载进度").TextChanged += (s, e) => 进度.Enqueue(((Control)s).Text), true).Item1;
                 Assert.Equal("下载过程发生错误，本次自动更新已被取消...", 控件(窗口, "标签_下载进度").Text);
                 Assert.Contains(进度, 文本 => 文本.StartsWith("100.00% (" + 包.LongLength.ToSizeDescription() + ")"));
                 Assert.Equal(new[] { "/app.zip?md5=" + 校验值, "/app.zip" }, 服务器.请求);
