@@ -124,7 +124,7 @@ namespace RenroLix.Tests {
                 var 参数 = new[] { Path.Combine(主目录, "主程序"), 校验值, 服务器.地址 + "app.zip", "ALL" };
                 var 进度 = new ConcurrentQueue<string>();
                 var 窗口 = 运行窗口(工作目录, 参数, w => 控件(w, "标签_下载进度").Text.StartsWith("下载过程发生错误"),
-                    w => 控件(w, "标签_下载进度").TextChanged += (s, e) => 进度.Enqueue(((Control)s).Text), true).Item1;
+                    w => 控件(w, "标签_下载进度").TextChanged += (s, e) => 进度.Enqueue(((Control)s).Text), 检查跨线程: true).Item1;
                 Assert.Equal("下载过程发生错误，本次自动更新已被取消...", 控件(窗口, "标签_下载进度").Text);
                 Assert.Contains(进度, 文本 => 文本.StartsWith("100.00% (" + 包.LongLength.ToSizeDescription() + ")"));
                 Assert.Equal(new[] { "/app.zip?md5=" + 校验值, "/app.zip" }, 服务器.请求);
