@@ -111,11 +111,11 @@ namespace RenroLix {
         /// 监听下载进度
         /// </summary>
         private void 下载进度Event(下载进度 进度) {
-            string 已下载 = ((long)进度.已经下载).ToSizeDescription();
-            string 总共大小 = ((long)进度.总共大小).ToSizeDescription();
+            string 已下载 = 进度.已经下载.ToSizeDescription();
+            string 总共大小 = 进度.总共大小.ToSizeDescription();
             string 剩余时间 = 进度.剩余时间.ToString("mm\\:ss");
             if (进度.总共大小 > 0L) {
-                var 百分比 = (float)进度.已经下载 / (float)进度.总共大小 * 100f;
+                var 百分比 = (float)进度.已经下载 / 进度.总共大小 * 100f;
                 if (百分比 < 100.0f) {
                     if (String.IsNullOrEmpty(剩余时间)) { 剩余时间 = "--:--"; }
                     this.Invoke(new Action(() => { this.标签_下载进度.Text = 百分比.ToString("f2") + "% (" + 已下载 + "/" + 总共大小 + ")，估计剩余时间：" + 剩余时间; }));
